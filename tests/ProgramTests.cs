@@ -1,0 +1,129 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace BTFix.Tests
+{
+  // Runs the built program as the README's start command does, with the stand-ins from stubs/, on a
+  // device list and service folder that each test writes. xunit runs the tests of one class one
+  // after another, as the program's one-copy rule needs.
+  public class ProgramTests : IDisposable
+  {
+    const string Adapter = @"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974} USB\VID_8087&PID_0A2A";
+    const string OtherDevice = @"{4d36e972-e325-11ce-bfc1-08002be10318} PCI\VEN_8086&DEV_15BB";
+
+    static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    readonly string dir = Directory.CreateTempSubdirectory("btfix").FullName;
+
+    string Services => Path.Combine(dir, "services");
+    string StubLog => Path.Combine(dir, "stub.log");
+
+    Process Start()
+    {
+      var program = Path.Combine(Root, "src/bin/Debug/net48/BTFix");
+      var info = new ProcessStartInfo("xvfb-run", $"-a {program} {program}.exe") { RedirectStandardError = true };
+      info.Environment["SETUPAPI_DEVICES"] = Path.Combine(dir, "devices.txt");
+      info.Environment["SERVICES_DIR"] = Services;
+      info.Environment["STUB_LOG"] = StubLog;
+      info.Environment["LD_LIBRARY_PATH"] = info.Environment["MONO_PATH"] = Path.Combine(Root, "stubs/bin");
+      info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
+      return Process.Start(info);
+    }
+
+    Process Run(string ibtsiva, params string[] devices)
+    {
+      File.WriteAllLines(Path.Combine(dir, "devices.txt"), devices);
+      Directory.CreateDirectory(Services);
+      if (ibtsiva != null) File.WriteAllText(Path.Combine(Services, "ibtsiva"), ibtsiva);
+      var program = Start();
+      Assert.True(program.WaitForExit(30000), "the program did not end");
+      return program;
+    }
+
+    // The program does not wait for the tools it starts, so their lines may come after it ends.
+    string[] Log(int lines)
+    {
+      for (int i = 0; i < 50 && ReadLog().Length < lines; i++) Thread.Sleep(100);
+      return ReadLog();
+    }
+
+    string[] ReadLog() => File.Exists(StubLog) ? File.ReadAllLines(StubLog) : new string[0];
+
+    void AssertRepaired(string[] log)
+    {
+      Assert.Equal(3, log.Length);
+      Assert.Equal("ibtsiva.exe -remove", log[0]);
+      Assert.Contains("ibtsiva.exe -install", log);
+      Assert.Contains("sc.exe start ibtsiva", log);
+    }
+
+    [Fact]
+    public void StoppedServiceIsReinstalledAndStarted()
+    {
+      Run("Stopped", OtherDevice, Adapter);
+      AssertRepaired(Log(3));
+    }
+
+    [Fact]
+    public void RunningServiceIsLeftAlone()
+    {
+      Run("Running", OtherDevice, Adapter);
+      Assert.Empty(Log(0));
+    }
+
+    [Fact]
+    public void NothingIsDoneWithoutTheAdapter()
+    {
+      Run("Stopped",
+        @"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974} USB\VID_8087&PID_0026",
+        @"{4d36e972-e325-11ce-bfc1-08002be10318} USB\VID_8087&PID_0A2A",
+        "{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}");
+      Assert.Empty(Log(0));
+    }
+
+    [Fact]
+    public void ServiceThatAppearsLateIsRepaired()
+    {
+      File.WriteAllLines(Path.Combine(dir, "devices.txt"), new[] { Adapter });
+      Directory.CreateDirectory(Services);
+      var program = Start();
+      Thread.Sleep(1500);
+      File.WriteAllText(Path.Combine(Services, "ibtsiva"), "Stopped");
+      Assert.True(program.WaitForExit(30000), "the program did not end");
+      AssertRepaired(Log(3));
+    }
+
+    [Fact]
+    public void SecondCopyEndsAtOnce()
+    {
+      File.WriteAllLines(Path.Combine(dir, "devices.txt"), new[] { Adapter });
+      Directory.CreateDirectory(Services);
+      var first = Start();
+      for (int i = 0; i < 100 && Process.GetProcessesByName("BTFix").Length == 0; i++) Thread.Sleep(100);
+      Thread.Sleep(1000);
+      Assert.True(Start().WaitForExit(10000), "the second copy did not end");
+      Assert.False(first.HasExited, "the first copy did not wait for the service");
+      Assert.Empty(Log(0));
+    }
+
+    [Fact]
+    public void UnreadableDeviceListIsAnError()
+    {
+      Directory.CreateDirectory(Services);
+      var program = Start();
+      Assert.True(program.WaitForExit(30000), "the program did not end");
+      Assert.NotEqual(0, program.ExitCode);
+      Assert.Contains("SetupDiGetClassDevs", program.StandardError.ReadToEnd());
+      Assert.Empty(Log(0));
+    }
+
+    public void Dispose()
+    {
+      foreach (var copy in Process.GetProcessesByName("BTFix")) copy.Kill();
+      Directory.Delete(dir, true);
+    }
+  }
+}
