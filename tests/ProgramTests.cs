@@ -21,8 +21,12 @@ namespace BTFix.Tests
     string Services => Path.Combine(dir, "services");
     string StubLog => Path.Combine(dir, "stub.log");
 
-    Process Start()
+    // With no devices, no device list is written.
+    Process Start(string ibtsiva, params string[] devices)
     {
+      if (devices.Length > 0) File.WriteAllLines(Path.Combine(dir, "devices.txt"), devices);
+      Directory.CreateDirectory(Services);
+      if (ibtsiva != null) File.WriteAllText(Path.Combine(Services, "ibtsiva"), ibtsiva);
       var program = Path.Combine(Root, "src/bin/Debug/net48/BTFix");
       var info = new ProcessStartInfo("xvfb-run", $"-a {program} {program}.exe") { RedirectStandardError = true };
       info.Environment["SETUPAPI_DEVICES"] = Path.Combine(dir, "devices.txt");
@@ -35,10 +39,7 @@ namespace BTFix.Tests
 
     Process Run(string ibtsiva, params string[] devices)
     {
-      File.WriteAllLines(Path.Combine(dir, "devices.txt"), devices);
-      Directory.CreateDirectory(Services);
-      if (ibtsiva != null) File.WriteAllText(Path.Combine(Services, "ibtsiva"), ibtsiva);
-      var program = Start();
+      var program = Start(ibtsiva, devices);
       Assert.True(program.WaitForExit(30000), "the program did not end");
       return program;
     }
@@ -87,9 +88,7 @@ namespace BTFix.Tests
     [Fact]
     public void ServiceThatAppearsLateIsRepaired()
     {
-      File.WriteAllLines(Path.Combine(dir, "devices.txt"), new[] { Adapter });
-      Directory.CreateDirectory(Services);
-      var program = Start();
+      var program = Start(null, Adapter);
       Thread.Sleep(1500);
       File.WriteAllText(Path.Combine(Services, "ibtsiva"), "Stopped");
       Assert.True(program.WaitForExit(30000), "the program did not end");
@@ -99,12 +98,10 @@ namespace BTFix.Tests
     [Fact]
     public void SecondCopyEndsAtOnce()
     {
-      File.WriteAllLines(Path.Combine(dir, "devices.txt"), new[] { Adapter });
-      Directory.CreateDirectory(Services);
-      var first = Start();
+      var first = Start(null, Adapter);
       for (int i = 0; i < 100 && Process.GetProcessesByName("BTFix").Length == 0; i++) Thread.Sleep(100);
       Thread.Sleep(1000);
-      Assert.True(Start().WaitForExit(10000), "the second copy did not end");
+      Assert.True(Start(null, Adapter).WaitForExit(10000), "the second copy did not end");
       Assert.False(first.HasExited, "the first copy did not wait for the service");
       Assert.Empty(Log(0));
     }
@@ -112,9 +109,7 @@ namespace BTFix.Tests
     [Fact]
     public void UnreadableDeviceListIsAnError()
     {
-      Directory.CreateDirectory(Services);
-      var program = Start();
-      Assert.True(program.WaitForExit(30000), "the program did not end");
+      var program = Run(null);
       Assert.NotEqual(0, program.ExitCode);
       Assert.Contains("SetupDiGetClassDevs", program.StandardError.ReadToEnd());
       Assert.Empty(Log(0));
