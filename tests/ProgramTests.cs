@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -72,7 +71,7 @@ namespace BTFix.Tests
     public void RunningServiceIsLeftAlone()
     {
       Run("Running", OtherDevice, Adapter);
-      Assert.Empty(Log(0));
+      Assert.Empty(ReadLog());
     }
 
     [Fact]
@@ -82,7 +81,7 @@ namespace BTFix.Tests
         @"{e0cbf06c-cd8b-4647-bb8a-263b43f0f974} USB\VID_8087&PID_0026",
         @"{4d36e972-e325-11ce-bfc1-08002be10318} USB\VID_8087&PID_0A2A",
         "{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}");
-      Assert.Empty(Log(0));
+      Assert.Empty(ReadLog());
     }
 
     [Fact]
@@ -103,7 +102,7 @@ namespace BTFix.Tests
       Thread.Sleep(1000);
       Assert.True(Start(null, Adapter).WaitForExit(10000), "the second copy did not end");
       Assert.False(first.HasExited, "the first copy did not wait for the service");
-      Assert.Empty(Log(0));
+      Assert.Empty(ReadLog());
     }
 
     [Fact]
@@ -112,7 +111,7 @@ namespace BTFix.Tests
       var program = Run(null);
       Assert.NotEqual(0, program.ExitCode);
       Assert.Contains("SetupDiGetClassDevs", program.StandardError.ReadToEnd());
-      Assert.Empty(Log(0));
+      Assert.Empty(ReadLog());
     }
 
     public void Dispose()
