@@ -158,11 +158,10 @@ namespace BTFix
       pInfo.FileName = "ibtsiva.exe";
       pInfo.Arguments = "-remove";
       p.StartInfo = pInfo;
-      // Close releases the process handle without waiting for the tool to finish.
+      // The remove is awaited, then the install follows after a three-second pause.
       p.Start();
+      p.WaitForExit();
       p.Close();
-      // The tool is not awaited, so this three-second pause is the only spacing between the remove
-      // and the install.
       System.Threading.Thread.Sleep(3000);
       var p2 = new Process();
       var p2Info = new ProcessStartInfo();
@@ -171,6 +170,8 @@ namespace BTFix
       p2Info.Arguments = "-install";
       p2.StartInfo = p2Info;
       p2.Start();
+      // The install is awaited, so the service is there again when sc.exe starts it.
+      p2.WaitForExit();
       p2.Close();
       var p3 = new Process();
       var p3Info = new ProcessStartInfo();
@@ -198,9 +199,9 @@ namespace BTFix
       try
       {
         // An empty class GUID together with DIGCF_ALLCLASSES lists devices of all classes,
-        // including ones not currently present.
+        // including ones not currently present. It returns INVALID_HANDLE_VALUE (-1) when it fails.
         Info = SetupDiGetClassDevsW(ref gClass, null, IntPtr.Zero, DIGCF_ALLCLASSES);
-        CheckError("SetupDiGetClassDevs");
+        if (Info == new IntPtr(-1)) CheckError("SetupDiGetClassDevs");
 
         data = new SP_DEVINFO_DATA();
         data.cbSize = (uint)Marshal.SizeOf(data);
@@ -209,14 +210,14 @@ namespace BTFix
         while (true)
         {
           bool worked = SetupDiEnumDeviceInfo(Info, iMember, out data);
-          // ERROR_NO_MORE_ITEMS ends the loop. Any other nonzero last error makes CheckError
-          // throw.
-          if (Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
+          // When the call fails, ERROR_NO_MORE_ITEMS ends the loop and any other last error makes
+          // CheckError throw.
+          if (!worked && Marshal.GetLastWin32Error() == ERROR_NO_MORE_ITEMS)
           {
             // End of the device list
             return DeviceNotFound;
           }
-          CheckError("SetupDiEnumDeviceInfo");
+          if (!worked) CheckError("SetupDiEnumDeviceInfo");
           if (data.classGuid == Bluetooth)
           {
             // Have we found the device?
@@ -267,15 +268,15 @@ namespace BTFix
         uint bufferSize = 512;
         strPtr = Marshal.AllocHGlobal((int)bufferSize);
         cbBuf = 0;
-        SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out propertyRegDataType, strPtr, bufferSize, ref cbBuf);
+        bool read = SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out propertyRegDataType, strPtr, bufferSize, ref cbBuf);
 
         // convert to string
         var bufStr = new byte[cbBuf];
-        // Only the cbBuf bytes reported by the call are copied. For a multi-string property, those
-        // bytes include the null separators between the IDs.
-        Marshal.Copy(strPtr, bufStr, 0, (int)cbBuf);
+        // Only the cbBuf bytes reported by the call, and no more than the buffer holds, are copied.
+        // For a multi-string property, those bytes include the null separators between the IDs.
+        Marshal.Copy(strPtr, bufStr, 0, (int)Math.Min(cbBuf, bufferSize));
 
-        var errVal = Marshal.GetLastWin32Error();
+        var errVal = read ? CR_SUCCESS : Marshal.GetLastWin32Error();
         if (errVal == ERROR_INVALID_DATA)
         {
           // No data for this property

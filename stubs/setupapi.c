@@ -1,7 +1,8 @@
 /* Stand-in for Windows' SetupAPI (setupapi.dll), built as libsetupapi.so for Mono. It answers the four
    calls that src/Program.cs makes over a list of devices read from the text file named by
    SETUPAPI_DEVICES: one device a line, its class GUID in braces, a space, then its hardware IDs
-   separated by ';'. The last error is left in errno, which Mono reads as the Win32 last error. */
+   separated by ';'. A call that fails leaves its error in errno, which Mono reads as the Win32 last
+   error; one that succeeds leaves errno as it was. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -50,7 +51,6 @@ void *SetupDiGetClassDevsW(const GUID *classGuid, const uint16_t *enumerator, vo
     list->devices[list->count++] = device;
   }
   fclose(file);
-  errno = 0;
   return list;
 }
 
@@ -65,7 +65,6 @@ int SetupDiEnumDeviceInfo(DeviceList *list, uint32_t memberIndex, SP_DEVINFO_DAT
   data->classGuid = list->devices[memberIndex].classGuid;
   data->devInst = memberIndex;
   data->reserved = NULL;
-  errno = 0;
   return 1;
 }
 
@@ -93,7 +92,6 @@ int SetupDiGetDeviceRegistryPropertyW(DeviceList *list, const SP_DEVINFO_DATA *d
     uint16_t c = (i < length - 2 && ids[i] != ';') ? (uint8_t)ids[i] : 0;
     memcpy(buffer + i * 2, &c, 2);
   }
-  errno = 0;
   return 1;
 }
 
@@ -107,6 +105,5 @@ int SetupDiDestroyDeviceInfoList(DeviceList *list)
   for (size_t i = 0; i < list->count; i++) free(list->devices[i].hardwareIds);
   free(list->devices);
   free(list);
-  errno = 0;
   return 1;
 }

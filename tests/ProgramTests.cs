@@ -32,7 +32,7 @@ namespace BTFix.Tests
       info.Environment["SERVICES_DIR"] = Services;
       info.Environment["STUB_LOG"] = StubLog;
       info.Environment["LD_LIBRARY_PATH"] = info.Environment["MONO_PATH"] = Path.Combine(Root, "stubs/bin");
-      info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
+      info.Environment["PATH"] = Path.Combine(dir, "bin") + ":" + Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
       return Process.Start(info);
     }
 
@@ -43,7 +43,7 @@ namespace BTFix.Tests
       return program;
     }
 
-    // The program does not wait for the tools it starts, so their lines may come after it ends.
+    // The program does not wait for sc.exe, so its line may come after it ends.
     string[] Log(int lines)
     {
       for (int i = 0; i < 50 && ReadLog().Length < lines; i++) Thread.Sleep(100);
@@ -54,16 +54,19 @@ namespace BTFix.Tests
 
     void AssertRepaired(string[] log)
     {
-      Assert.Equal(3, log.Length);
-      Assert.Equal("ibtsiva.exe -remove", log[0]);
-      Assert.Contains("ibtsiva.exe -install", log);
-      Assert.Contains("sc.exe start ibtsiva", log);
+      Assert.Equal(new[] { "ibtsiva.exe -remove", "ibtsiva.exe -install", "sc.exe start ibtsiva" }, log);
     }
 
     [Fact]
     public void StoppedServiceIsReinstalledAndStarted()
     {
-      Run("Stopped", OtherDevice, Adapter);
+      // An ibtsiva.exe that takes its time: each step must end before the next one begins.
+      Directory.CreateDirectory(Path.Combine(dir, "bin"));
+      File.WriteAllText(Path.Combine(dir, "bin/ibtsiva.exe"), "#!/bin/sh\ncase $1 in -remove) sleep 4 ;; *) sleep 0.5 ;; esac\n" +
+        $"exec {Root}/stubs/ibtsiva.exe \"$@\"\n");
+      File.SetUnixFileMode(Path.Combine(dir, "bin/ibtsiva.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+      // A Bluetooth device without hardware IDs leaves ERROR_INVALID_DATA as the last error.
+      Run("Stopped", "{e0cbf06c-cd8b-4647-bb8a-263b43f0f974}", OtherDevice, Adapter);
       AssertRepaired(Log(3));
     }
 
