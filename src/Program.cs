@@ -221,10 +221,10 @@ namespace BTFix
           if (data.classGuid == Bluetooth)
           {
             // Have we found the device?
-            string busSuffix = GetStringPropertyForDevice(Info, data, SPDRP_HARDWAREID);
+            string hardwareIds = GetStringPropertyForDevice(Info, data, SPDRP_HARDWAREID);
             // The hardware ID must contain "USB", "8087" and "0A2A". Contains searches the whole
             // decoded buffer, so it can match in any of the device's listed IDs.
-            if (busSuffix != null && busSuffix.Contains("USB") && busSuffix.Contains("8087") && busSuffix.Contains("0A2A")) return DeviceWasRemoved;
+            if (hardwareIds != null && hardwareIds.Contains("USB") && hardwareIds.Contains("8087") && hardwareIds.Contains("0A2A")) return DeviceWasRemoved;
           }
 
           iMember++;
