@@ -284,8 +284,7 @@ namespace BTFix
         }
         CheckError("SetupDiGetDeviceProperty", errVal);
 
-        string str = Encoding.Unicode.GetString(bufStr);
-        return str;
+        return Encoding.Unicode.GetString(bufStr);
       }
       finally
       {
